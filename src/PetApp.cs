@@ -287,7 +287,8 @@ namespace ComicDesk {
             bool running = gait == "run";
             double speed = running ? PetArt.RunningSpeed(RunPower, child) : child ? 34 : 40;
             double before = host.Left + (child ? 0 : host.Art.WalkOffsetX);
-            walkX += Math.Sign(gaitTarget - walkX) * Math.Min(Math.Abs(gaitTarget - walkX), speed * dt);
+            double left = gaitTarget - walkX;
+            walkX = Math.Abs(left) <= speed * dt ? gaitTarget : walkX + Math.Sign(left) * speed * dt;
             host.PlaceWalkingX(walkX);
             if (running) host.Art.Pose("run", now, RunPower);
             else host.Art.PoseMoved("walk", now, .5, Math.Abs(host.Left + (child ? 0 : host.Art.WalkOffsetX) - before));
