@@ -252,7 +252,8 @@ namespace ComicDesk {
             bool guarded = journal.GuardedToday;
             pageReactUntil = Now + 1.3;
             host.Emote(guarded ? "guard" : "surprise", 1.3);
-            host.Say(guarded ? "昨天戳过，今天还戳？" : "哎呀，被戳到了！", 1.8);
+            // In a story the bubble keeps the story's line.
+            if (story == null) host.Say(guarded ? "昨天戳过，今天还戳？" : "哎呀，被戳到了！", 1.8);
         }
 
         internal void OnApproach(PetWindow figure) {
