@@ -161,7 +161,7 @@ namespace ComicDesk {
 
         internal void Drop(PetWindow figure, Point cursor) {
             figure.LastArrival = Now;
-            if (figure == host && story != null) CheckApproach();
+            if (figure == host) CheckApproach();
             if (figure == host && together) {
                 // Dragged in beside the guest: it stands right next to it under the one umbrella.
                 host.Top = guests[0].Top;
