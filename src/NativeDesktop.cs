@@ -5,6 +5,7 @@ using System.Runtime.InteropServices;
 using System.Text;
 using System.Windows;
 using System.Windows.Interop;
+using System.Windows.Media;
 
 namespace ComicDesk {
     /// <summary>
@@ -33,6 +34,7 @@ namespace ComicDesk {
         private delegate bool EnumProc(IntPtr handle, IntPtr data);
 
         [DllImport("user32.dll")] private static extern bool GetCursorPos(out NativePoint point);
+        [DllImport("user32.dll")] private static extern bool SetForegroundWindow(IntPtr handle);
         [DllImport("user32.dll")] private static extern bool EnumWindows(EnumProc callback, IntPtr data);
         [DllImport("user32.dll")] private static extern bool EnumChildWindows(IntPtr parent, EnumProc callback, IntPtr data);
         [DllImport("user32.dll")] private static extern bool IsWindow(IntPtr handle);
@@ -87,6 +89,16 @@ namespace ComicDesk {
             style = content.IsEditing ? style & ~WsExNoActivate : style | WsExNoActivate;
             SetWindowLong(handle, GwlExStyle, style);
             if (content.IsEditing && window.IsVisible && !window.IsActive) window.Activate();
+        }
+
+        /// <summary>
+        /// The pet's windows never take activation, and a program in the background is handed no
+        /// clicks on other programs' windows, so a popup it opens would not see a click outside.
+        /// Brought to the foreground once, while the program still holds the last input, it does.
+        /// </summary>
+        internal static void BringToFront(Visual popup) {
+            HwndSource source = PresentationSource.FromVisual(popup) as HwndSource;
+            if (source != null) SetForegroundWindow(source.Handle);
         }
 
         /// <summary>

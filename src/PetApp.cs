@@ -348,6 +348,8 @@ namespace ComicDesk {
             menu.Items.Add(MenuSkin.Command("退出", "exit", Exit));
             menu.PlacementTarget = figure.Art;
             menu.Placement = PlacementMode.MousePoint;
+            // Only a menu in the foreground closes on a click elsewhere.
+            menu.Opened += delegate { NativeDesktop.BringToFront(menu); };
             menu.IsOpen = true;
         }
 

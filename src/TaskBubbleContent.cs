@@ -445,8 +445,9 @@ internal sealed class TaskBubbleContent : UserControl {
 
     /// <summary>
     /// Expects a store with exactly two items, a next-step task first and an ordinary one second.
-    /// At both widths the first row must grow past RowHeight while the second stays exactly
-    /// RowHeight with trimming.
+    /// At both widths the first row must grow past RowHeight while the second stays RowHeight
+    /// with trimming. Layout rounding at the system DPI moves a row by under a device pixel (26
+    /// DIPs are 32.5 px at 125%, laid out as 32), so row heights are compared to within one DIP.
     /// </summary>
     internal static bool VerifyNextStepLayout(TaskStore testStore) {
         TaskBubbleContent content = new TaskBubbleContent(testStore);
@@ -461,8 +462,8 @@ internal sealed class TaskBubbleContent : UserControl {
             if (taskLabel.Text != testStore.Items[0].Title ||
                 taskLabel.TextWrapping != TextWrapping.Wrap ||
                 taskLabel.TextTrimming != TextTrimming.None ||
-                nextStepRow.ActualHeight <= RowHeight || taskLabel.ActualHeight <= RowHeight ||
-                ordinaryRow.ActualHeight != RowHeight ||
+                nextStepRow.ActualHeight <= RowHeight + 1 || taskLabel.ActualHeight <= RowHeight ||
+                Math.Abs(ordinaryRow.ActualHeight - RowHeight) >= 1 ||
                 ordinaryLabel.TextTrimming != TextTrimming.CharacterEllipsis) return false;
         }
         return true;
