@@ -49,7 +49,7 @@ namespace ComicDesk {
         private ComicFrame[] beats;
         private int beat;
         private double beatStart;
-        private bool followUp, waiting, bench, together;
+        private bool followUp, waiting, bench, together, sheltered;
         private readonly HashSet<string> told = new HashSet<string>();
         private IntPtr dropPage;
         private Rect dropArea, page;
@@ -237,7 +237,8 @@ namespace ComicDesk {
             figure.Parked = figure.Anchor == IntPtr.Zero;
             figure.LastArrival = Now;
             figure.Emote("tidy", 1.2);
-            figure.Say("好，就待在这儿。", 1.6);
+            // In a story the bubble keeps the story's line.
+            if (story == null) figure.Say("好，就待在这儿。", 1.6);
         }
 
         internal void Poke(PetWindow figure) {
@@ -325,6 +326,7 @@ namespace ComicDesk {
             ClearStaging();
             beats = story.Beats(child, followUp);
             if (beat >= beats.Length) EndStory();
+            else ShowBeat(now);
         }
 
         // ---- menu ----
@@ -452,7 +454,6 @@ namespace ComicDesk {
                 figure.Art.BenchIndex = seat++;
             }
             beat = -1;
-            bench = together = false;
             NextBeat(Now);
         }
 
@@ -461,14 +462,24 @@ namespace ComicDesk {
                 EndStory();
                 return;
             }
+            ShowBeat(now);
+        }
+
+        /// <summary>
+        /// Starts the current beat: props, waiting, staging and the speaker's line. After an age
+        /// switch the same beat starts again in the new version.
+        /// </summary>
+        private void ShowBeat(double now) {
             ComicFrame frame = beats[beat];
             beatStart = now;
-            waiting = frame.WaitForApproach;
+            waiting = frame.WaitForApproach && !together;
             host.Art.SceneProp(frame.HeroProp);
             guests[0].Art.SceneProp(frame.GuestProp);
             if (guests.Count > 1) guests[1].Art.SceneProp(frame.SecondProp);
             // Once anyone sits, all of them share one bench to the end.
             bench |= frame.Hero == "perch" || frame.Guest == "perch" || frame.Second == "perch";
+            // The rain story's shelter likewise holds from the beat that brings it.
+            sheltered |= frame.GuestProp == "shelter";
             Stage();
             foreach (PetWindow figure in Figures) figure.Hush();
             PetWindow speaker = frame.Speaker == "primary" ? guests[0] : frame.Speaker == "secondary" && guests.Count > 1 ? guests[1] : host;
@@ -490,14 +501,13 @@ namespace ComicDesk {
         private void Stage() {
             ComicFrame frame = beats[beat];
             PetWindow guest = guests[0];
-            bool shelter = frame.GuestProp == "shelter" || host.Art.SharedUmbrella || guest.Visibility != Visibility.Visible;
             foreach (PetWindow figure in Figures) figure.Art.SharedBench = bench;
-            if (shelter && !child) {
+            if (sheltered && !child) {
                 host.Art.SetShelter(Portrait(guest.Actor, child));
                 host.Art.ShelterHeadOnRight = guest.Left > host.Left;
                 host.Art.WipingEar = frame.Hero == "reach";
                 guest.Hide();
-            } else if (shelter && together) {
+            } else if (sheltered && together) {
                 foreach (PetWindow figure in Figures) {
                     PetWindow partner = figure == host ? guest : host;
                     figure.Art.SharedUmbrella = true;
@@ -527,6 +537,7 @@ namespace ComicDesk {
         private void EndStory() {
             if (story == null) return;
             story = null;
+            waiting = bench = together = sheltered = false;
             foreach (PetWindow guest in guests) guest.Close();
             guests.Clear();
             ClearStaging();
