@@ -37,6 +37,8 @@ namespace ComicDesk {
         private readonly TaskStore tasks = new TaskStore(DataFolder);
         private readonly PetWindow host;
         private readonly List<PetWindow> guests = new List<PetWindow>();
+        /// <summary>Guests the user has dragged away: they stay where they were dropped, off the ledge.</summary>
+        private readonly HashSet<PetWindow> strays = new HashSet<PetWindow>();
         private TaskBubbleWindow cloud;
         private string hiddenDraft;
         private bool child;
@@ -146,7 +148,12 @@ namespace ComicDesk {
             figure.Hush();
             figure.TemporaryUntil = 0;
             figure.Parked = false;
-            if (figure != host) return;
+            if (figure != host) {
+                strays.Add(figure);
+                figure.Art.ClearBrowserEdge();
+                figure.SetPageChrome(null);
+                return;
+            }
             gait = null;
             dropEdge = null;
             LeavePage();
@@ -167,7 +174,7 @@ namespace ComicDesk {
                 host.Top = guests[0].Top;
                 host.Left = guests[0].Left + (host.Left < guests[0].Left ? -Spacing : Spacing);
                 host.Parked = true;
-            } else if (figure == host && dropEdge != null) TakePage(cursor);
+            } else if (figure == host && dropEdge != null && (story == null || dropEdge == "top")) TakePage(cursor);
             else if (figure != host || !Perch()) figure.Parked = true;
             FollowCloud();
         }
@@ -195,7 +202,7 @@ namespace ComicDesk {
 
         /// <summary>
         /// Keeps the host on the window it sits on. When that window closes, hides or is minimised,
-        /// the host goes back to the taskbar floor.
+        /// the host goes back to the taskbar floor, and its guests with it.
         /// </summary>
         private void Ride() {
             Rect? bounds = NativeDesktop.Bounds(host.Anchor);
@@ -213,21 +220,23 @@ namespace ComicDesk {
             MoveHost(b.Left + host.AnchorFraction * b.Width - 90, b.Top - SeatY);
         }
 
-        /// <summary>Story guests ride along with the host.</summary>
+        /// <summary>Story guests ride along with the host, but for those the user dragged away.</summary>
         private void MoveHost(double left, double top) {
             double dx = left - host.Left, dy = top - host.Top;
             if (dx == 0 && dy == 0) return;
             host.Left = left; host.Top = top;
-            foreach (PetWindow guest in guests) { guest.Left += dx; guest.Top += dy; }
+            foreach (PetWindow guest in guests) {
+                if (strays.Contains(guest)) continue;
+                guest.Left += dx; guest.Top += dy;
+            }
         }
 
         private void ToFloor() {
             Rect work = HostWork();
             host.Anchor = IntPtr.Zero;
-            host.Art.Perched = false;
+            foreach (PetWindow figure in Figures) figure.Art.Perched = false;
             host.Parked = false;
-            host.Left = Clip(host.Left, work.Left - 40, work.Right - 140);
-            host.Top = work.Bottom - FootY;
+            MoveHost(Clip(host.Left, work.Left - 40, work.Right - 140), work.Bottom - FootY);
             host.LastArrival = Now;
         }
 
@@ -268,6 +277,8 @@ namespace ComicDesk {
 
         /// <summary>Walks or runs along the taskbar floor to target, or to a spot of its own.</summary>
         private void StartGait(string kind, double? target) {
+            // During the age change the hero holds still.
+            if (AgeTransitionActive) return;
             EndStory();
             LeavePage();
             ToFloor();
@@ -424,14 +435,38 @@ namespace ComicDesk {
             // The second visit of a story with a follow-up plays the follow-up.
             followUp = !told.Add(next.Id);
             beats = next.Beats(child, followUp);
-            Rect work = HostWork();
-            int side = host.Left + 90 < work.Left + work.Width / 2 ? 1 : -1;
-            // A beat that waits for the hero to be dragged over needs the guest standing apart.
-            int gap = Array.Exists(beats, frame => frame.WaitForApproach) ? 2 : 1;
             string[] actors = next.Second == null ? new[] { next.Guest } : new[] { next.Guest, next.Second };
-            for (int i = 0; i < actors.Length; i++) {
-                PetWindow guest = new PetWindow(this, Portrait(actors[i], child), true) { Actor = actors[i], LastArrival = Now };
-                guest.Art.SetPortrait(Portrait(actors[i], child), child, actors[i]);
+            foreach (string actor in actors) {
+                PetWindow guest = new PetWindow(this, Portrait(actor, child), true) { Actor = actor, LastArrival = Now };
+                guest.Art.SetPortrait(Portrait(actor, child), child, actor);
+                guests.Add(guest);
+            }
+            LineUp();
+            foreach (PetWindow guest in guests) guest.Show();
+            beat = -1;
+            NextBeat(Now);
+        }
+
+        /// <summary>
+        /// The guests stand in a row beside the hero, on the side of the work area with more room.
+        /// On a page's top ledge they sit beside it, on the page's wider side.
+        /// </summary>
+        private void LineUp() {
+            strays.Clear();
+            // A beat that waits for the hero to be dragged over needs the guest standing apart.
+            int gap = Array.Exists(beats, frame => frame.WaitForApproach) ? 2 : 1, side;
+            if (pageEdge == "top") {
+                side = pageAlong < page.Width / 2 ? 1 : -1;
+                // The hero moves along the ledge as far as the row needs to stay on the page.
+                double reach = 50 + Spacing * (guests.Count + gap - 1);
+                pageAlong = side > 0 ? Math.Min(pageAlong, page.Width - reach) : Math.Max(pageAlong, reach);
+                PlaceOnPage();
+            } else {
+                Rect work = HostWork();
+                side = host.Left + 90 < work.Left + work.Width / 2 ? 1 : -1;
+            }
+            for (int i = 0; i < guests.Count; i++) {
+                PetWindow guest = guests[i];
                 guest.Art.Facing = -side;
                 guest.Art.Perched = host.Art.Perched;
                 guest.Left = host.Left + side * Spacing * (i + gap);
@@ -440,21 +475,17 @@ namespace ComicDesk {
                     guest.SetPageChrome("top");
                     guest.Art.SetBrowserEdge("top", "sitPair", 0, -side, false);
                 }
-                guest.Show();
-                guests.Add(guest);
             }
             host.Art.Facing = side;
             int seat = 0;
             List<PetWindow> row = new List<PetWindow>(Figures);
             row.Sort((a, b) => a.Left.CompareTo(b.Left));
             foreach (PetWindow figure in row) {
-                figure.Art.StoryId = next.Id;
+                figure.Art.StoryId = story.Id;
                 figure.Art.BenchSpacing = Spacing;
                 figure.Art.BenchCount = row.Count;
                 figure.Art.BenchIndex = seat++;
             }
-            beat = -1;
-            NextBeat(Now);
         }
 
         private void NextBeat(double now) {
@@ -496,13 +527,14 @@ namespace ComicDesk {
         /// <summary>
         /// The staging a beat needs beyond poses. A guest's "shelter" is the rain story's: the
         /// child shares one umbrella with the cat once it has been dragged in; the adult sits under
-        /// the arched cat, drawn in the hero's own window, and wipes its ear while reaching.
+        /// the arched cat, drawn in the hero's own window, and wipes its ear while reaching. On the
+        /// ledge, where only the edge scene is drawn, the cat sits beside the hero.
         /// </summary>
         private void Stage() {
             ComicFrame frame = beats[beat];
             PetWindow guest = guests[0];
             foreach (PetWindow figure in Figures) figure.Art.SharedBench = bench;
-            if (sheltered && !child) {
+            if (sheltered && !child && pageEdge == null) {
                 host.Art.SetShelter(Portrait(guest.Actor, child));
                 host.Art.ShelterHeadOnRight = guest.Left > host.Left;
                 host.Art.WipingEar = frame.Hero == "reach";
@@ -540,6 +572,7 @@ namespace ComicDesk {
             waiting = bench = together = sheltered = false;
             foreach (PetWindow guest in guests) guest.Close();
             guests.Clear();
+            strays.Clear();
             ClearStaging();
             host.Hush();
             host.Art.SceneProp(null);
@@ -603,6 +636,10 @@ namespace ComicDesk {
             pageDirection = pageEdge == "bottom" && pageAlong < page.Width / 2 ? -1 : 1;
             host.SetPageChrome(pageEdge);
             StartPageMotion(pageEdge == "top" ? TopMotions[0] : side ? SideMotions[0] : "walk");
+            if (story == null) return;
+            // A story shares the top ledge: every guest, the rain story's cat too, sits beside the hero.
+            ClearStaging();
+            LineUp();
         }
 
         private void StartPageMotion(string motion) {
@@ -629,6 +666,12 @@ namespace ComicDesk {
         /// bottom a walk that turns the corner at a side, peeks there and walks back.
         /// </summary>
         private void LiveOnPage(double now, double dt) {
+            if (AgeTransitionActive) {
+                // The hero holds still while it changes age and then goes on where it was.
+                pageMotionStart += dt;
+                PlaceOnPage();
+                return;
+            }
             double progress;
             if (pageEdge == "bottom" && pageMotion == "walk") {
                 double step = (child ? 40 : 50) * dt;
@@ -646,14 +689,16 @@ namespace ComicDesk {
                 progress = (now - pageMotionStart) / MotionLength(pageMotion);
                 if (progress >= 1) {
                     NextPageMotion();
-                    progress = 0;
+                    // The walk goes on in the phase the return walk ended in.
+                    progress = pageMotion == "walk" ? pagePhase : 0;
                 }
             }
             string motion = story != null && pageEdge == "top" ? "sitPair" : pageMotion;
             bool reacting = now < pageReactUntil;
             PlaceOnPage();
             host.Art.SetBrowserEdge(pageEdge, motion, progress, pageEdge == "top" ? host.Art.Facing : pageDirection, reacting);
-            foreach (PetWindow guest in guests) guest.Art.SetBrowserEdge("top", "sitPair", progress, guest.Art.Facing, reacting);
+            foreach (PetWindow guest in guests)
+                if (!strays.Contains(guest)) guest.Art.SetBrowserEdge("top", "sitPair", progress, guest.Art.Facing, reacting);
         }
 
         private void NextPageMotion() {
