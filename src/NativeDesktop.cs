@@ -25,6 +25,8 @@ namespace ComicDesk {
         private static readonly HashSet<string> Browsers = new HashSet<string>(StringComparer.OrdinalIgnoreCase) {
             "chrome", "msedge", "brave", "opera", "vivaldi", "chromium"
         };
+        /// <summary>Read once: Windows() runs on every mouse move of a drag.</summary>
+        private static readonly int Self = Process.GetCurrentProcess().Id;
         private static readonly Dictionary<int, string> processNames = new Dictionary<int, string>();
         private static double scale;
 
@@ -120,11 +122,10 @@ namespace ComicDesk {
         /// </summary>
         internal static List<WindowInfo> Windows() {
             List<WindowInfo> result = new List<WindowInfo>();
-            int self = Process.GetCurrentProcess().Id;
             EnumWindows(delegate(IntPtr handle, IntPtr data) {
                 int process;
                 GetWindowThreadProcessId(handle, out process);
-                if (process == self || GetWindowTextLength(handle) == 0 || (GetWindowLong(handle, GwlExStyle) & WsExToolWindow) != 0) return true;
+                if (process == Self || GetWindowTextLength(handle) == 0 || (GetWindowLong(handle, GwlExStyle) & WsExToolWindow) != 0) return true;
                 string kind = ClassName(handle);
                 if (kind == "Progman" || kind == "WorkerW" || kind == "Shell_TrayWnd") return true;
                 Rect? bounds = Bounds(handle);
