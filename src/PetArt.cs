@@ -929,7 +929,9 @@ namespace ComicDesk {
             d.Pop(); d.Pop();
             // Canvas units per source pixel, set so the waist row lands upper units above the
             // ledge. Example: upper 64, a 1000-pixel portrait and waist .649 give about .0986.
-            double scale = upper / (portrait.PixelHeight * waist), width = portrait.PixelWidth * scale;
+            // Without seat art (no actor or an unknown one) the whole portrait sits there, as the cat does.
+            BitmapSource sitter = seatUpper ?? portrait;
+            double scale = upper / (portrait.PixelHeight * (seatUpper == null ? 1 : waist)), width = portrait.PixelWidth * scale;
             double kneeX = 90 + (child && actor == "hero" ? .039 * width : 0), kneeHeight = child ? 26 : 30, kneeWidth = kneeHeight * knees.PixelWidth / knees.PixelHeight;
             d.PushTransform(new RotateTransform((child ? 4 : 1.8) * beat - 5 * lean + 7 * brace, kneeX, ledge));
             d.DrawImage(knees, new Rect(kneeX - kneeWidth / 2, ledge - 4, kneeWidth, kneeHeight));
@@ -942,7 +944,7 @@ namespace ComicDesk {
                 d.PushClip(new RectangleGeometry(new Rect(0, 20, CanvasWidth, ledge - 19)));
                 d.DrawImage(tidy, new Rect(90 - tidyWidth / 2, ledge - upper, tidyWidth, tidyHeight));
                 d.Pop();
-            } else d.DrawImage(seatUpper, new Rect(90 - width / 2, ledge - upper, width, seatUpper.PixelHeight * scale));
+            } else d.DrawImage(sitter, new Rect(90 - width / 2, ledge - upper, width, sitter.PixelHeight * scale));
             d.Pop();
         }
 
