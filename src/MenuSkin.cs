@@ -1,24 +1,10 @@
 using System;
-using System.Collections.Concurrent;
 using System.Collections.Generic;
-using System.IO;
-using System.Net;
-using System.Net.Sockets;
-using System.Runtime.Serialization.Json;
-using System.Security.Cryptography;
-using System.Text.RegularExpressions;
 using System.Windows;
 using System.Windows.Automation;
-using System.Windows.Automation.Text;
 using System.Windows.Controls;
-using System.Windows.Documents;
-using System.Windows.Interop;
 using System.Windows.Media;
-using System.Windows.Media.Animation;
-using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
-using System.Windows.Shapes;
-using System.Web.Script.Serialization;
 
 [assembly: System.Reflection.AssemblyTitle("Tongzhuo-Competition-v3")]
 [assembly: System.Reflection.AssemblyFileVersion("0.0.0.0")]
