@@ -9,8 +9,7 @@ using System.Windows.Media.Imaging;
 namespace ComicDesk {
     public sealed class PetArt : FrameworkElement {
         /// <summary>
-        /// All drawing is in this 180 x 176 space. Angle conversions divide by CanvasWidth as the
-        /// 180 in degrees-to-radians.
+        /// All drawing is in this 180 x 176 space.
         /// </summary>
         const double CanvasWidth = 180, CanvasHeight = 176;
         bool ageTransition, ageFromChild;
@@ -801,8 +800,8 @@ namespace ComicDesk {
             d.DrawRoundedRectangle(EdgeHandle, null, new Rect(inside > 0 ? 90 : 76, 70, 14, 35), 3, 3);
             double height = child ? 149 : 164, width = height * portrait.PixelWidth / portrait.PixelHeight;
             // tilt is in degrees: 16 to 22 for the adult and 18 to 24 for the child. turn is the
-            // same angle in radians, through the 180 in CanvasWidth.
-            double neck = child ? .245 : .175, pivot = child ? .72 : .61, tilt = inside * ((child ? 18 : 16) + 6 * reveal), turn = Math.Abs(tilt) * Math.PI / CanvasWidth;
+            // same angle in radians.
+            double neck = child ? .245 : .175, pivot = child ? .72 : .61, tilt = inside * ((child ? 18 : 16) + 6 * reveal), turn = Math.Abs(tilt) * Math.PI / 180;
             // x and top pre-subtract what the rotation about the pivot row adds back. After
             // rotating, the neck row lands at y 77 - 2*grab and x 90 + inside*width*(.055 +
             // .22*reveal).
@@ -876,7 +875,7 @@ namespace ComicDesk {
             double look = edgeMotion == "look" ? Math.Sin(Math.PI * edgePhase) : 0, brace = edgeMotion == "brace" ? Math.Sin(Math.PI * edgePhase) : 0, tidy = edgeMotion == "tidy" ? Math.Sin(Math.PI * edgePhase) : 0;
             double nod = look * (.62 + .38 * Math.Cos(3 * Math.PI * edgePhase)) + .12 * beat;
             d.DrawGeometry(EdgePaper, FoldInk, ChildBookmark);
-            d.DrawGeometry(null, FoldInk, ShapeBookmarkCrease);
+            d.DrawGeometry(null, FoldInk, ChildBookmarkCrease);
             BitmapSource rest = atlas[18];
             double restWidth = 90.0 * rest.PixelWidth / rest.PixelHeight;
             Rect body = new Rect(90 - restWidth / 2, 38.01, restWidth, 90);
@@ -1134,7 +1133,7 @@ namespace ComicDesk {
         static readonly RectangleGeometry LeftCornerFloor = EdgeClip(90, 0, 90, 172), RightCornerFloor = EdgeClip(0, 0, 90, 172);
         static readonly Geometry ChildBookmark = Shape("M 68,20 L 115,20 116.5,98 Q 116.5,102 113,103 L 69,103 Q 66,102 66.5,98 Z");
         static readonly Geometry ChildBookmarkLip = Shape("M 62,101.5 Q 79,103 92,102 L 118,101 Q 119,102 117,104 Q 115,105 111,105 L 70,106 Q 63,106 62,101.5 Z");
-        static readonly Geometry ShapeBookmarkCrease = Shape("M 111.8,20.6 Q 115,22.5 115.3,27.5");
+        static readonly Geometry ChildBookmarkCrease = Shape("M 111.8,20.6 Q 115,22.5 115.3,27.5");
         static readonly Geometry RestingJacket = Shape("M 0,.389 L .340,.389 .405,.377 .490,.393 .550,.389 .621,.373 .697,.392 1,.392 1,.595 .855,.595 Q .800,.625 .707,.605 L .738,.660 .751,.715 0,.715 Z");
         static readonly Geometry RestingPalm = Shape("M 0,.691 L .212,.692 .241,.727 .231,.759 0,.759 Z");
         static readonly Geometry WavingForearm = Shape("M .695,.597 Q .741,.570 .804,.574 Q .853,.580 .872,.608 L 1,.608 1,.750 .748,.750 .740,.681 .730,.659 .741,.638 Z");
@@ -1190,11 +1189,11 @@ namespace ComicDesk {
             // 94.87 is the length of the (51, 80) down vector used in PrepareWalkingInk. Cloth row
             // 8 (the hip, which that map puts at (32, 8)) gives t 0. t reaches 1 at the ankle,
             // 94.87 rows lower.
-            double t = (y - 8) / 94.87, transition = 0;
+            double t = (y - 8) / 94.87;
             Vector thigh = (knee - hip) * 2, shin = (ankle - knee) * 2;
             // t .5 is the knee, because thigh and shin are doubled. Between t .37 and .63 the
             // centre line eases from the thigh line onto the shin line.
-            transition = Math.Max(0, Math.Min(1, (t - .37) / .26));
+            double transition = Math.Max(0, Math.Min(1, (t - .37) / .26));
             // The two branches meet at t .63, where .13 * 1 * 1 equals .63 - .5. For t of .63 or
             // more the point reduces to knee + (ankle - knee) * 2 * (t - .5), which is the ankle
             // at t 1.
@@ -1238,9 +1237,7 @@ namespace ComicDesk {
             footX = footX * (1 - tuck) + (far ? -4 : 5) * tuck; lift *= 1 - tuck;
             double scale = child ? .385 : .48;
             double soleScale = child ? .36 : .43;
-            // Degrees to radians through CanvasWidth: this and the other `* Math.PI / CanvasWidth`
-            // conversions depend on CanvasWidth being 180.
-            double soleAngle = lift * Math.PI / CanvasWidth, unitY = Math.Sin(soleAngle), unitX = Math.Cos(soleAngle);
+            double soleAngle = lift * Math.PI / 180, unitY = Math.Sin(soleAngle), unitX = Math.Cos(soleAngle);
             // soleHalf is the lowest point of the sole profile rotated by lift. Raising the ankle
             // by it keeps the rotated shoe touching floor 172.
             double soleHalf = 0; foreach (Point edge in walkingSole) soleHalf = Math.Max(soleHalf, edge.X * unitY + edge.Y * unitX);
@@ -1251,14 +1248,14 @@ namespace ComicDesk {
             if (child) {
                 // Two-bone reach with a 17.4 thigh and an 18.4 shin, capped at 35.8 (their sum).
                 // Beyond that cap the knee is placed proportionally along the longer line.
-                double reach = Math.Min(35.8, length), knee2 = (reach * reach + 17.4 * 17.4 - 18.4 * 18.4) / (2 * reach);
-                knee = hip + axis * (knee2 * length / reach) + normal * Math.Sqrt(Math.Max(0, 17.4 * 17.4 - knee2 * knee2));
+                double reach = Math.Min(35.8, length), kneeAlong = (reach * reach + 17.4 * 17.4 - 18.4 * 18.4) / (2 * reach);
+                knee = hip + axis * (kneeAlong * length / reach) + normal * Math.Sqrt(Math.Max(0, 17.4 * 17.4 - kneeAlong * kneeAlong));
             } else {
                 // The adult knee is a bulge off the hip-ankle midpoint. The bend angle runs from 8
                 // to 40 degrees with two sharp peaks per cycle. Example: length 90 at 8 degrees
                 // gives 45 * tan(4 degrees), about 3.15.
-                double busy = .5 + .5 * Math.Cos(2 * Math.PI * (phase - .09)), knelift = .5 + .5 * Math.Cos(2 * Math.PI * (phase - .735));
-                double cycle = 8 + 5 * Math.Pow(busy, 18) + 27 * Math.Pow(knelift, 7);
+                double busy = .5 + .5 * Math.Cos(2 * Math.PI * (phase - .09)), kneeLift = .5 + .5 * Math.Cos(2 * Math.PI * (phase - .735));
+                double cycle = 8 + 5 * Math.Pow(busy, 18) + 27 * Math.Pow(kneeLift, 7);
                 double bulge = length * .5 * Math.Tan(cycle * Math.PI / 360);
                 knee = hip + along * .5 + normal * bulge;
             }
@@ -1294,10 +1291,10 @@ namespace ComicDesk {
         /// </summary>
         void DrawStrollingHero(DrawingContext d, double x, int dir, double phase, double stride, double tuck = 0) {
             LoadActionArt(); PrepareWalkingInk();
-            double turn = 2 * Math.PI * phase, busy = Math.Cos(turn - .2) * (1 - tuck), knelift = Math.Cos(turn * 2 - .63) * (1 - tuck);
+            double turn = 2 * Math.PI * phase, busy = Math.Cos(turn - .2) * (1 - tuck), kneeLift = Math.Cos(turn * 2 - .63) * (1 - tuck);
             // The adult hip drops slightly for short strides. Example: stride 48 puts it at 114.0;
             // stride 60 at 114.95.
-            double hipY = (child ? 129.1 : 114.95 - 4.75 * (1 - Math.Min(1, stride / PageStrideLength(false)))), bounce = (child ? 1.6 : .8) * knelift + 12 * tuck;
+            double hipY = (child ? 129.1 : 114.95 - 4.75 * (1 - Math.Min(1, stride / PageStrideLength(false)))), bounce = (child ? 1.6 : .8) * kneeLift + 12 * tuck;
             Point hip = new Point(x + (child ? .85 : .42) * busy, hipY + bounce);
             if (dir < 0) d.PushTransform(new ScaleTransform(-1, 1, x, 0));
             DrawWalkingLeg(d, hip + new Vector(2.4, -3.2), x, (phase + .5) % 1, stride, true, tuck);
@@ -1305,7 +1302,7 @@ namespace ComicDesk {
             d.PushTransform(new TranslateTransform(hip.X, hip.Y));
             double stoopSpine = child ? 1.10 + 1.15 * busy : -2.30 + .38 * Math.Cos(turn - .4) * (1 - tuck);
             d.PushTransform(new RotateTransform(stoopSpine + 8 * tuck));
-            if (child) DrawYoungStroller(d, dir, busy, knelift);
+            if (child) DrawYoungStroller(d, dir, busy, kneeLift);
             else {
                 d.PushTransform(new ScaleTransform(.472, .472)); d.PushTransform(new TranslateTransform(-65, -199));
                 d.PushTransform(new ScaleTransform(1, 1.045, 65, 199));
@@ -1313,7 +1310,7 @@ namespace ComicDesk {
                 // flip; the face uses the plain frame either way.
                 WalkCut(d, dir < 0 ? facingPrint[16] : atlas[16], WalkAdultCoat); d.Pop();
                 d.PushTransform(new TranslateTransform(0, -4.005));
-                d.PushTransform(new RotateTransform(-.35 - .25 * Math.Cos(turn - .51) - .16 * knelift, 66, 110));
+                d.PushTransform(new RotateTransform(-.35 - .25 * Math.Cos(turn - .51) - .16 * kneeLift, 66, 110));
                 // Pops the face rotate, the face lift, and the two transforms that placed the
                 // source art.
                 WalkCut(d, atlas[16], WalkAdultFace); d.Pop(); d.Pop(); d.Pop(); d.Pop();
@@ -1431,14 +1428,14 @@ namespace ComicDesk {
             // Hero and scarf art have no warped lap, so even points below the waist keep the
             // linear upper-body mapping.
             if (sourceY <= waist || actor == "hero" || actor == "scarf") return new Point(x, localChair + (sourceY / waist - 1) * topBody);
-            double raw = Math.Min(1, (sourceY - waist) / (hem - waist)), into = Math.Max(0, Math.Min(1, (sourceY - hem) / (ShoeLine - hem))), tothe = Math.Max(0, (sourceY - ShoeLine) / (1 - ShoeLine));
+            double raw = Math.Min(1, (sourceY - waist) / (hem - waist)), intoCalf = Math.Max(0, Math.Min(1, (sourceY - hem) / (ShoeLine - hem))), intoShoe = Math.Max(0, (sourceY - ShoeLine) / (1 - ShoeLine));
             // hemVisibility is 1 - (1 - raw)^2 and peaks at the hem. t is a smoothstep from hem to
             // shoe line. Example: raw .5 gives .75.
-            double hemVisibility = raw * (2 - raw), t = into * into * (3 - 2 * into);
+            double hemVisibility = raw * (2 - raw), t = intoCalf * intoCalf * (3 - 2 * intoCalf);
             // At the hem the width flares 8.5% and shifts .048 of the width outward. By the shoe
             // line the scale is back to 1 and the shift is -.024 of the width.
             double scale = 1 + .085 * hemVisibility - .085 * t, bodyOffset = (.048 * hemVisibility - .072 * t) * width;
-            return new Point(cx + (x - cx) * scale + bodyOffset, localChair + LapDrop * raw + CalfDrop * t + ShoeDrop * tothe);
+            return new Point(cx + (x - cx) * scale + bodyOffset, localChair + LapDrop * raw + CalfDrop * t + ShoeDrop * intoShoe);
         }
 
         /// <summary>
@@ -1895,10 +1892,9 @@ namespace ComicDesk {
             for (int i = 0; i < src.Length - 2; i += 2) { PaintTriangle(d, img, src[i], src[i + 1], src[i + 2], dst[i], dst[i + 1], dst[i + 2]); PaintTriangle(d, img, src[i + 2], src[i + 1], src[i + 3], dst[i + 2], dst[i + 1], dst[i + 3]); }
         }
         /// <summary>
-        /// 0 degrees points straight down (+y). Degrees become radians through the 180 in
-        /// CanvasWidth.
+        /// 0 degrees points straight down (+y).
         /// </summary>
-        static Vector DownAngle(double deg) { double r = deg * Math.PI / CanvasWidth; return new Vector(Math.Sin(r), Math.Cos(r)); }
+        static Vector DownAngle(double deg) { double r = deg * Math.PI / 180; return new Vector(Math.Sin(r), Math.Cos(r)); }
         static void PaintedArm(DrawingContext d, Point shoulder, double p, double size, bool far) {
             double turn = p * 2 * Math.PI, shoulderAngle = -12 - 49 * Math.Cos(turn - .25) - 4 * Math.Sin(2 * turn - .25);
             double elbowAngle = shoulderAngle + 78 - 17 * Math.Cos(turn - .6);
@@ -1910,7 +1906,7 @@ namespace ComicDesk {
             // NaturalFootX at .36, where it is also -.18 and the lift is 0.
             double reach = young ? .46 : .56, footX = (p < .36 ? .18 - p : RunTrack(p, NaturalFootX)) * stride;
             double lift = p < .36 ? 0 : Math.Max(0, RunTrack(p, NaturalLift)) * stride, roll = RunTrack(p, NaturalRoll);
-            double angle = roll * Math.PI / CanvasWidth, unitY = Math.Sin(angle), unitX = Math.Cos(angle); double soleHalf = 0, shoeScale = young ? .4 : .47;
+            double angle = roll * Math.PI / 180, unitY = Math.Sin(angle), unitX = Math.Cos(angle); double soleHalf = 0, shoeScale = young ? .4 : .47;
             foreach (Point edge in walkingSole) soleHalf = Math.Max(soleHalf, edge.X * unitY + edge.Y * unitX);
             // During stance the sole offset is held fully. It releases from .36 to .50 and returns
             // from .88 to 1.
