@@ -6,8 +6,8 @@ namespace ComicDesk
     internal static class ComicStories
     {
         /// <summary>
-        /// Only the "cafe" story passes a follow-up id and two extra beat arrays; every other story
-        /// passes null for all three.
+        /// Only the "cafe" story passes a second figure and two follow-up beat arrays; every other
+        /// story passes null for all three.
         /// </summary>
         internal static readonly ComicStory[] All =
         {

@@ -171,7 +171,7 @@ namespace ComicDesk
         /// A comma-separated fallback list. WPF uses the first family installed, so the Chinese
         /// header and titles still render where Microsoft YaHei UI is absent.
         /// </summary>
-        private static readonly FontFamily Type = new FontFamily("Microsoft YaHei UI, Microsoft YaHei, Segoe UI");
+        private static readonly FontFamily MenuFont = new FontFamily("Microsoft YaHei UI, Microsoft YaHei, Segoe UI");
 
         /// <summary>
         /// Paths are drawn in a 24×24 space to match the Canvas inside the Row template's Viewbox.
@@ -221,7 +221,7 @@ namespace ComicDesk
             // work area scrolls inside the template's ScrollViewer instead of running off the
             // screen.
             menu.MinWidth = 242; menu.MaxHeight = SystemParameters.WorkArea.Height;
-            menu.FontSize = 13; menu.FontFamily = Type; menu.BorderThickness = new Thickness(0);
+            menu.FontSize = 13; menu.FontFamily = MenuFont; menu.BorderThickness = new Thickness(0);
             // The template paints its own Lift shadow and card border. The built-in drop shadow
             // would draw a second box around the transparent margin.
             menu.Padding = new Thickness(0); menu.HasDropShadow = false; menu.FocusVisualStyle = null;
@@ -266,7 +266,7 @@ namespace ComicDesk
                 Header = text,
                 Icon = data,
                 Tag = icon,
-                FontFamily = Type,
+                FontFamily = MenuFont,
                 FontSize = 13,
                 Template = (ControlTemplate)Styles["Row"],
                 FocusVisualStyle = null

@@ -182,7 +182,7 @@ internal sealed class StudyCoach : Window {
             // A fresh temp folder per run, so the store starts with only the item added next.
             string root = Path.Combine(Path.GetTempPath(), "TongzhuoSmoke-" + Guid.NewGuid().ToString("N"));
             var store = new TaskStore(root); store.Add("旧测试待办", "");
-            for (int i = 0; i < 3; i++) if (DemoSuggestion(Scenario[i,0],Scenario[i,1]).Item1 != Scenario[i,2]) return 3;
+            for (int i = 0; i < Scenario.GetLength(0); i++) if (DemoSuggestion(Scenario[i,0],Scenario[i,1]).Item1 != Scenario[i,2]) return 3;
             if (DemoSuggestion("任意任务","任意卡点").Item1 != "") return 4;
             // Reloading proves the demo suggestions persisted nothing.
             if (new TaskStore(root).Items.Count != 1) return 5;

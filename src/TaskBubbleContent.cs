@@ -421,7 +421,7 @@ internal sealed class TaskBubbleContent : UserControl {
         Place(row, check, 1, 0);
 
         TextBlock taskLabel = Label(task.Title);
-        taskLabel.Margin = new Thickness(4, nextStep ? 4 : 0, 6.0, nextStep ? 4.0 : 0.0);
+        taskLabel.Margin = new Thickness(4, nextStep ? 4 : 0, 6, nextStep ? 4 : 0);
         if (nextStep) {
             taskLabel.TextWrapping = TextWrapping.Wrap;
             taskLabel.TextTrimming = TextTrimming.None;
