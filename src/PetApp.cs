@@ -142,8 +142,6 @@ namespace ComicDesk {
             else figure.Art.Pose(figure.Art.Perched ? "perch" : "idle", now, .3);
         }
 
-        // ---- drag, drop, perch, set down, poke, hover ----
-
         internal void OnGrab(PetWindow figure) {
             figure.Hush();
             figure.TemporaryUntil = 0;
@@ -273,8 +271,6 @@ namespace ComicDesk {
             figure.Emote(guarded ? "avoid" : "glance", guarded ? 1.4 : 1);
         }
 
-        // ---- stroll, run, home ----
-
         /// <summary>Walks or runs along the taskbar floor to target, or to a spot of its own.</summary>
         private void StartGait(string kind, double? target) {
             // During the age change the hero holds still.
@@ -311,8 +307,6 @@ namespace ComicDesk {
             }
         }
 
-        // ---- age switch ----
-
         internal void ToggleAge() {
             if (AgeTransitionActive) return;
             gait = null;
@@ -339,8 +333,6 @@ namespace ComicDesk {
             if (beat >= beats.Length) EndStory();
             else ShowBeat(now);
         }
-
-        // ---- menu ----
 
         internal void OpenMenu(PetWindow figure) {
             ContextMenu menu = MenuSkin.Create(Portrait("hero", child), Status());
@@ -381,8 +373,6 @@ namespace ComicDesk {
             application.Shutdown();
         }
 
-        // ---- to-do cloud and next-step coach ----
-
         private void ToggleCloud() {
             if (cloud == null || !cloud.IsVisible) {
                 ShowCloud();
@@ -421,8 +411,6 @@ namespace ComicDesk {
             Point head = new Point(host.Left + 90, headY);
             cloud.Follow(NativeDesktop.WorkArea(head), head, host.Speaking ? host.Top : headY - 4, cast);
         }
-
-        // ---- comic stories ----
 
         private void StartStory(ComicStory next) {
             EndStory();
@@ -591,8 +579,6 @@ namespace ComicDesk {
             host.Art.WipingEar = false;
             host.Art.SetShelter(null);
         }
-
-        // ---- browser pages ----
 
         /// <summary>
         /// While the hero is dragged, finds the browser page under the cursor (only the topmost
